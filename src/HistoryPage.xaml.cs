@@ -1,0 +1,102 @@
+using System.Text;
+using SolbeDex.Core;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Storage;
+
+namespace SolbeDex.App;
+
+public partial class HistoryPage : ContentPage
+{
+    public HistoryPage()
+    {
+        InitializeComponent();
+    }
+
+    private async void OnExportCsvClicked(object? sender, EventArgs e)
+    {
+        try
+        {
+            // Takes a snapshot so the export works on a fixed list even if History changes while
+            // the awaits below run.
+            var records = AppState.History.ToList();
+            if (records.Count == 0)
+            {
+                ExportStatusLabel!.Text = Resources.Strings.AppStrings.NoRecordsToExport;
+                await DisplayAlertAsync(
+                    Resources.Strings.AppStrings.ExportCsv,
+                    Resources.Strings.AppStrings.NoHistoryRecords,
+                    Resources.Strings.AppStrings.Ok);
+                return;
+            }
+
+            var csv = CsvExporter.BuildCsv(records);
+            // The seconds-resolution timestamp keeps names unique per export and matches the
+            // FMScale_History_*.csv cleanup pattern; two exports within one second overwrite.
+            var fileName = $"FMScale_History_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
+            var filePath = Path.Combine(FileSystem.AppDataDirectory, fileName);
+            // The UTF-8 BOM is written first because GetBytes does not emit it; the BOM lets
+            // spreadsheet apps detect UTF-8 for non-ASCII units.
+            var preamble = Encoding.UTF8.GetPreamble();
+            var content = Encoding.UTF8.GetBytes(csv);
+
+            await using (var stream = File.Create(filePath))
+            {
+                await stream.WriteAsync(preamble);
+                await stream.WriteAsync(content);
+            }
+
+            ExportStatusLabel!.Text = string.Format(Resources.Strings.AppStrings.SavedPath, filePath);
+            await DisplayAlertAsync(
+                Resources.Strings.AppStrings.ExportCsv,
+                Resources.Strings.AppStrings.CsvFileSavedTo + filePath,
+                Resources.Strings.AppStrings.Ok);
+
+            await Share.Default.RequestAsync(new ShareFileRequest
+            {
+                Title = Resources.Strings.AppStrings.ExportCsv,
+                File = new ShareFile(filePath)
+            });
+
+            // Runs only after a successful save and share, so a failed export skips cleanup; the
+            // new file is never older than the cutoff.
+            DeleteOldExportedCsvFiles();
+        }
+        catch (Exception ex)
+        {
+            ExportStatusLabel!.Text = Resources.Strings.AppStrings.ExportFailed;
+            await DisplayAlertAsync(
+                Resources.Strings.AppStrings.ExportCsv,
+                string.Format(Resources.Strings.AppStrings.ExportCsvFailedMessage, ex.Message),
+                Resources.Strings.AppStrings.Ok);
+        }
+    }
+
+    /// <summary>
+    /// Removes exports last written over thirty days ago. Each file fails on its own without
+    /// stopping the rest, and no error reaches the caller.
+    /// </summary>
+    private static void DeleteOldExportedCsvFiles()
+    {
+        try
+        {
+            var cutoff = DateTime.Now.AddDays(-30);
+            foreach (var path in Directory.EnumerateFiles(FileSystem.AppDataDirectory, "FMScale_History_*.csv"))
+            {
+                try
+                {
+                    var info = new FileInfo(path);
+                    if (info.LastWriteTime < cutoff)
+                        info.Delete();
+                }
+                catch
+                {
+                    // Best effort.
+                }
+            }
+        }
+        catch
+        {
+            // Best effort.
+        }
+    }
+}
