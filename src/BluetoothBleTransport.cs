@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text;
 using SolbeDex.Core;
 
@@ -81,7 +80,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
                 _writeCharacteristic = endpoints.Write;
                 _notifyCharacteristic = endpoints.Notify;
                 await EnableNotificationsAsync(gatt, endpoints.Notify, callback, timeoutMs, cancellationToken);
-                callback.ClearReceiveBuffer();
+                callback.Receiver.ClearReceiveBuffer();
             }
         }
         catch
@@ -122,7 +121,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             var callback = _callback ?? throw new InvalidOperationException("Bluetooth BLE is not connected.");
             var writeCharacteristic = _writeCharacteristic ?? throw new InvalidOperationException("Bluetooth BLE write characteristic was not found.");
 
-            var bytes = WireEncoding.GetBytes(ApplyCommandEnding(command));
+            var bytes = WireEncoding.GetBytes(ScaleTransportBase.ApplyCommandEnding(command, _commandEnding));
             using var timeoutCts = CreateLinkedTimeout(cancellationToken, timeoutMs);
             await WriteAsync(gatt, writeCharacteristic, bytes, callback, timeoutCts.Token);
 
@@ -132,8 +131,8 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             }
 
             return command.Equals("*RDF004#", StringComparison.OrdinalIgnoreCase)
-                ? await callback.ReadShortResponseAsync(150, timeoutCts.Token)
-                : await callback.ReadLineAsync(timeoutCts.Token);
+                ? await callback.Receiver.ReadShortResponseAsync(150, timeoutCts.Token)
+                : await callback.Receiver.ReadLineAsync(timeoutCts.Token);
         }
         finally
         {
@@ -150,10 +149,10 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             var callback = _callback ?? throw new InvalidOperationException("Bluetooth BLE is not connected.");
             var writeCharacteristic = _writeCharacteristic ?? throw new InvalidOperationException("Bluetooth BLE write characteristic was not found.");
 
-            callback.ClearReceiveBuffer();
-            var bytes = WireEncoding.GetBytes(ApplyCommandEnding(command));
+            callback.Receiver.ClearReceiveBuffer();
+            var bytes = WireEncoding.GetBytes(ScaleTransportBase.ApplyCommandEnding(command, _commandEnding));
             await WriteAsync(gatt, writeCharacteristic, bytes, callback, cancellationToken);
-            return await callback.ReadLongResponseAsync(Math.Max(1000, idleTimeoutMs), Math.Max(100, quietPeriodMs), cancellationToken, progress);
+            return await callback.Receiver.ReadLongResponseAsync(Math.Max(1000, idleTimeoutMs), Math.Max(100, quietPeriodMs), cancellationToken, progress);
         }
         finally
         {
@@ -166,7 +165,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         await _commandGate.WaitAsync(cancellationToken);
         try
         {
-            _callback?.ClearReceiveBuffer();
+            _callback?.Receiver.ClearReceiveBuffer();
         }
         finally
         {
@@ -185,22 +184,6 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         cts.CancelAfter(Math.Max(1000, timeoutMs));
         return cts;
-    }
-
-    private string ApplyCommandEnding(string command)
-    {
-        if (command.EndsWith("\r", StringComparison.Ordinal) || command.EndsWith("\n", StringComparison.Ordinal))
-        {
-            return command;
-        }
-
-        return _commandEnding switch
-        {
-            "CR" => command + "\r",
-            "LF" => command + "\n",
-            "CRLF" => command + "\r\n",
-            _ => command
-        };
     }
 
     private static async Task EnableNotificationsAsync(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, BleGattCallback callback, int timeoutMs, CancellationToken cancellationToken)
@@ -339,11 +322,8 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         private readonly TaskCompletionSource _servicesDiscovered = NewCompletionSource();
         private TaskCompletionSource _descriptorWritten = NewCompletionSource();
         private TaskCompletionSource _characteristicWritten = NewCompletionSource();
-        private readonly ConcurrentQueue<string> _lines = new();
-        private readonly SemaphoreSlim _lineSignal = new(0);
-        private readonly object _bufferSync = new();
-        private readonly StringBuilder _receiveBuffer = new();
-        private long _lastReceiveActivity;
+
+        public ScaleLineReceiver Receiver { get; } = new();
 
         public override void OnConnectionStateChange(BluetoothGatt? gatt, GattStatus status, ProfileState newState)
         {
@@ -403,7 +383,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             var bytes = characteristic?.GetValue();
             if (bytes is { Length: > 0 })
             {
-                AddReceivedBytes(bytes);
+                Receiver.AddReceivedBytes(bytes);
             }
         }
 
@@ -411,7 +391,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         {
             if (value is { Length: > 0 })
             {
-                AddReceivedBytes(value);
+                Receiver.AddReceivedBytes(value);
             }
         }
 
@@ -422,146 +402,6 @@ internal sealed class BluetoothBleTransport : IScaleTransport
 
         public void ResetDescriptorWrite() => _descriptorWritten = NewCompletionSource();
         public void ResetCharacteristicWrite() => _characteristicWritten = NewCompletionSource();
-
-        public void ClearReceiveBuffer()
-        {
-            lock (_bufferSync)
-            {
-                _receiveBuffer.Clear();
-                _lastReceiveActivity = 0;
-                while (_lines.TryDequeue(out _))
-                {
-                }
-            }
-        }
-
-        public async Task<string> ReadLineAsync(CancellationToken cancellationToken)
-        {
-            while (true)
-            {
-                if (_lines.TryDequeue(out var line))
-                {
-                    return line;
-                }
-
-                await _lineSignal.WaitAsync(cancellationToken);
-            }
-        }
-
-        public async Task<string> ReadShortResponseAsync(int quietPeriodMs, CancellationToken cancellationToken)
-        {
-            while (true)
-            {
-                if (_lines.TryDequeue(out var line))
-                {
-                    return line;
-                }
-
-                lock (_bufferSync)
-                {
-                    if (_receiveBuffer.Length > 0 && Environment.TickCount64 - _lastReceiveActivity >= quietPeriodMs)
-                    {
-                        var data = _receiveBuffer.ToString().Trim('\r', '\n');
-                        _receiveBuffer.Clear();
-                        return data;
-                    }
-                }
-
-                using var slice = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                slice.CancelAfter(50);
-                try
-                {
-                    await _lineSignal.WaitAsync(slice.Token);
-                }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-                {
-                    // A short response may have no terminator; the quiet period marks it complete.
-                }
-            }
-        }
-
-        public async Task<string> ReadLongResponseAsync(int idleTimeoutMs, int quietPeriodMs, CancellationToken cancellationToken, Action<string>? progress)
-        {
-            var builder = new StringBuilder();
-            var lastActivity = Environment.TickCount64;
-            var receivedAny = false;
-
-            while (true)
-            {
-                if (_lines.TryDequeue(out var line))
-                {
-                    builder.AppendLine(line);
-                    progress?.Invoke(builder.ToString());
-                    lastActivity = Environment.TickCount64;
-                    receivedAny = true;
-                    if (string.Equals(line.Trim(), "OK", StringComparison.OrdinalIgnoreCase))
-                    {
-                        return builder.ToString();
-                    }
-
-                    continue;
-                }
-
-                var silentFor = Environment.TickCount64 - lastActivity;
-                if (receivedAny && silentFor >= quietPeriodMs)
-                {
-                    return builder.ToString();
-                }
-                if (!receivedAny && silentFor >= idleTimeoutMs)
-                {
-                    throw new TimeoutException("No report data was received before timeout.");
-                }
-
-                using var slice = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                slice.CancelAfter(100);
-                try
-                {
-                    await _lineSignal.WaitAsync(slice.Token);
-                }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-                {
-                    // Poll the idle/quiet clocks on the next pass.
-                }
-            }
-        }
-
-        private void AddReceivedBytes(byte[] bytes)
-        {
-            lock (_bufferSync)
-            {
-                _receiveBuffer.Append(BluetoothBleTransport.WireEncoding.GetString(bytes));
-                _lastReceiveActivity = Environment.TickCount64;
-                ExtractLinesLocked();
-            }
-        }
-
-        private void ExtractLinesLocked()
-        {
-            while (true)
-            {
-                var data = _receiveBuffer.ToString();
-                var lineEnding = data.IndexOfAny(['\r', '\n']);
-                if (lineEnding < 0)
-                {
-                    break;
-                }
-
-                var line = data[..lineEnding].Trim();
-                var next = lineEnding + 1;
-                while (next < data.Length && (data[next] == '\r' || data[next] == '\n'))
-                {
-                    next++;
-                }
-
-                _receiveBuffer.Clear();
-                _receiveBuffer.Append(data[next..]);
-                if (line.Length > 0)
-                {
-                    _lines.Enqueue(line);
-                    _lineSignal.Release();
-                }
-            }
-        }
 
         private static TaskCompletionSource NewCompletionSource() => new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
