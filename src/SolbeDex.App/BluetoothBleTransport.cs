@@ -406,6 +406,10 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         private static TaskCompletionSource NewCompletionSource() => new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 #else
+    public BluetoothBleTransport(string commandEnding)
+    {
+    }
+
     public bool IsConnected => false;
     public Task ConnectAsync(string endpoint, int timeoutMs, CancellationToken cancellationToken) => throw new PlatformNotSupportedException("Android only.");
     public Task DisconnectAsync() => Task.CompletedTask;

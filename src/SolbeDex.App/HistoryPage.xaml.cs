@@ -1,5 +1,6 @@
 using System.Text;
 using SolbeDex.Core;
+using SolbeDex.App.Resources.Strings;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 
@@ -21,11 +22,11 @@ public partial class HistoryPage : ContentPage
             var records = AppState.History.ToList();
             if (records.Count == 0)
             {
-                ExportStatusLabel!.Text = Resources.Strings.AppStrings.NoRecordsToExport;
+                ExportStatusLabel!.Text = AppStrings.NoRecordsToExport;
                 await DisplayAlertAsync(
-                    Resources.Strings.AppStrings.ExportCsv,
-                    Resources.Strings.AppStrings.NoHistoryRecords,
-                    Resources.Strings.AppStrings.Ok);
+                    AppStrings.ExportCsv,
+                    AppStrings.NoHistoryRecords,
+                    AppStrings.Ok);
                 return;
             }
 
@@ -45,15 +46,15 @@ public partial class HistoryPage : ContentPage
                 await stream.WriteAsync(content);
             }
 
-            ExportStatusLabel!.Text = string.Format(Resources.Strings.AppStrings.SavedPath, filePath);
+            ExportStatusLabel!.Text = string.Format(AppStrings.SavedPath, filePath);
             await DisplayAlertAsync(
-                Resources.Strings.AppStrings.ExportCsv,
-                Resources.Strings.AppStrings.CsvFileSavedTo + filePath,
-                Resources.Strings.AppStrings.Ok);
+                AppStrings.ExportCsv,
+                AppStrings.CsvFileSavedTo + filePath,
+                AppStrings.Ok);
 
             await Share.Default.RequestAsync(new ShareFileRequest
             {
-                Title = Resources.Strings.AppStrings.ExportCsv,
+                Title = AppStrings.ExportCsv,
                 File = new ShareFile(filePath)
             });
 
@@ -63,11 +64,11 @@ public partial class HistoryPage : ContentPage
         }
         catch (Exception ex)
         {
-            ExportStatusLabel!.Text = Resources.Strings.AppStrings.ExportFailed;
+            ExportStatusLabel!.Text = AppStrings.ExportFailed;
             await DisplayAlertAsync(
-                Resources.Strings.AppStrings.ExportCsv,
-                string.Format(Resources.Strings.AppStrings.ExportCsvFailedMessage, ex.Message),
-                Resources.Strings.AppStrings.Ok);
+                AppStrings.ExportCsv,
+                string.Format(AppStrings.ExportCsvFailedMessage, ex.Message),
+                AppStrings.Ok);
         }
     }
 

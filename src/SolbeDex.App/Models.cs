@@ -31,11 +31,15 @@ internal static class AppLanguage
 
     public static void ApplySavedAndroidLocale()
     {
+#if ANDROID
         var locales = AndroidX.Core.OS.LocaleListCompat.ForLanguageTags(SelectedCode);
         if (locales is not null)
         {
             AndroidX.AppCompat.App.AppCompatDelegate.ApplicationLocales = locales;
         }
+#else
+        throw new PlatformNotSupportedException("Android only.");
+#endif
     }
 
     public static bool Save(string code)
@@ -50,6 +54,7 @@ internal static class AppLanguage
 
     public static bool RestartApp()
     {
+#if ANDROID
         var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
         if (activity is null || string.IsNullOrWhiteSpace(activity.PackageName))
         {
@@ -67,6 +72,9 @@ internal static class AppLanguage
         activity.StartActivity(Android.Content.Intent.MakeRestartActivityTask(launchIntent.Component));
         Java.Lang.JavaSystem.Exit(0);
         return true;
+#else
+        throw new PlatformNotSupportedException("Android only.");
+#endif
     }
 
     private static string Normalize(string? code)
@@ -122,6 +130,8 @@ public partial class AppShell : Shell
         Routing.RegisterRoute("DetailsPage", typeof(DetailsPage));
         Routing.RegisterRoute("ProductionSettingsPage", typeof(ProductionSettingsPage));
         Routing.RegisterRoute("AlibiReportPage", typeof(AlibiReportPage));
+        Routing.RegisterRoute("HistoryPage", typeof(HistoryPage));
+        Routing.RegisterRoute("RawPage", typeof(RawPage));
     }
 }
 
@@ -445,4 +455,11 @@ internal sealed record UpdateCheckResult(UpdateCheckStatus Status, UpdateInfo? U
     public static UpdateCheckResult Available(UpdateInfo update) => new(UpdateCheckStatus.UpdateAvailable, update);
     public static UpdateCheckResult UpToDate() => new(UpdateCheckStatus.UpToDate, null);
     public static UpdateCheckResult Failed() => new(UpdateCheckStatus.Failed, null);
+}
+
+internal enum UpdateCheckStatus
+{
+    UpToDate,
+    UpdateAvailable,
+    Failed
 }
