@@ -39,7 +39,7 @@ internal sealed class AndroidUsbSerialTransport : ScaleTransportBase
 
     protected override async Task OpenAsync(string endpoint, CancellationToken cancellationToken)
     {
-        var manager = (UsbManager?)Application.Context.GetSystemService(Context.UsbService)
+        var manager = (UsbManager?)Android.App.Application.Context.GetSystemService(Context.UsbService)
             ?? throw new InvalidOperationException("Android USB manager is not available.");
         var devices = manager.DeviceList?.Values.ToList() ?? [];
         var device = devices.FirstOrDefault(candidate => candidate.VendorId == NuvotonVendorId) ?? devices.FirstOrDefault()
@@ -104,7 +104,7 @@ internal sealed class AndroidUsbSerialTransport : ScaleTransportBase
 
     private static async Task<bool> RequestPermissionAsync(UsbManager manager, UsbDevice device)
     {
-        var context = Application.Context;
+        var context = Android.App.Application.Context;
         var receiver = new UsbPermissionReceiver();
         var filter = new IntentFilter(UsbPermissionAction);
         if (OperatingSystem.IsAndroidVersionAtLeast(33))

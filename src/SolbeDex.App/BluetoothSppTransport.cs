@@ -50,7 +50,7 @@ internal sealed class BluetoothSppTransport : ScaleTransportBase
         using var closeOnTimeout = cancellationToken.Register(socket.Close);
         try
         {
-            await socket.ConnectAsync();
+            await Task.Run(socket.Connect);
         }
         catch (Exception) when (cancellationToken.IsCancellationRequested)
         {

@@ -62,7 +62,7 @@ internal sealed class Fm29iNuvotonCdcDriver : IAndroidSerialDriver
         // twice.
         Close();
 
-        var manager = (UsbManager?)Application.Context.GetSystemService(Android.Content.Context.UsbService)
+        var manager = (UsbManager?)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService)
             ?? throw new InvalidOperationException("Android USB manager is not available.");
 
         var connection = manager.OpenDevice(_device)
