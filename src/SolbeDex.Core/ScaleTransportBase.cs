@@ -9,7 +9,6 @@ namespace SolbeDex.Core;
 /// </summary>
 public abstract class ScaleTransportBase : IScaleTransport
 {
-    private const string ReadRecordCommand = "*RDF004#";
     private static readonly Encoding WireEncoding = Encoding.ASCII;
 
     private readonly string _commandEnding;
@@ -109,7 +108,7 @@ public abstract class ScaleTransportBase : IScaleTransport
                 return string.Empty;
             }
 
-            return command.Equals(ReadRecordCommand, StringComparison.OrdinalIgnoreCase)
+            return command.Equals(PollingMonitor.ReadRecordCommand, StringComparison.OrdinalIgnoreCase)
                 ? await receiver.ReadShortResponseAsync(150, timeoutCts.Token)
                 : await receiver.ReadLineAsync(timeoutCts.Token);
         }
@@ -152,7 +151,6 @@ public abstract class ScaleTransportBase : IScaleTransport
     {
         await DisconnectAsync();
         _commandGate.Dispose();
-        GC.SuppressFinalize(this);
     }
 
     private static CancellationTokenSource CreateLinkedTimeout(CancellationToken cancellationToken, int timeoutMs)
