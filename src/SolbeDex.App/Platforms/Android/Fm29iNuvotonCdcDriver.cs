@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using UsbSerialForAndroid.Net.Enums;
-using UsbSerialForAndroid.Net.Interfaces;
 
 namespace SolbeDex.App;
 
