@@ -65,7 +65,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             _gatt = gatt;
             _callback = callback;
 
-            using (var connectCts = CreateLinkedTimeout(cancellationToken, timeoutMs))
+            using (var connectCts = ScaleTransportBase.CreateLinkedTimeout(cancellationToken, timeoutMs))
             {
                 await callback.WaitConnectedAsync(connectCts.Token);
                 if (!gatt.DiscoverServices())
@@ -73,7 +73,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
                     throw new InvalidOperationException("Bluetooth BLE service discovery could not be started.");
                 }
 
-                using var servicesCts = CreateLinkedTimeout(cancellationToken, timeoutMs);
+                using var servicesCts = ScaleTransportBase.CreateLinkedTimeout(cancellationToken, timeoutMs);
                 await callback.WaitServicesDiscoveredAsync(servicesCts.Token);
 
                 var endpoints = SelectUartCharacteristics(gatt);
@@ -122,7 +122,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             var writeCharacteristic = _writeCharacteristic ?? throw new InvalidOperationException("Bluetooth BLE write characteristic was not found.");
 
             var bytes = WireEncoding.GetBytes(ScaleTransportBase.ApplyCommandEnding(command, _commandEnding));
-            using var timeoutCts = CreateLinkedTimeout(cancellationToken, timeoutMs);
+            using var timeoutCts = ScaleTransportBase.CreateLinkedTimeout(cancellationToken, timeoutMs);
             await WriteAsync(gatt, writeCharacteristic, bytes, callback, timeoutCts.Token);
 
             if (!expectResponse)
@@ -179,13 +179,6 @@ internal sealed class BluetoothBleTransport : IScaleTransport
         _commandGate.Dispose();
     }
 
-    private static CancellationTokenSource CreateLinkedTimeout(CancellationToken cancellationToken, int timeoutMs)
-    {
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(Math.Max(1000, timeoutMs));
-        return cts;
-    }
-
     private static async Task EnableNotificationsAsync(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, BleGattCallback callback, int timeoutMs, CancellationToken cancellationToken)
     {
         if (!gatt.SetCharacteristicNotification(characteristic, true))
@@ -209,7 +202,7 @@ internal sealed class BluetoothBleTransport : IScaleTransport
             throw new InvalidOperationException("Could not write the Bluetooth BLE notification descriptor.");
         }
 
-        using var descriptorCts = CreateLinkedTimeout(cancellationToken, timeoutMs);
+        using var descriptorCts = ScaleTransportBase.CreateLinkedTimeout(cancellationToken, timeoutMs);
         await callback.WaitDescriptorWrittenAsync(descriptorCts.Token);
     }
 

@@ -153,7 +153,10 @@ public abstract class ScaleTransportBase : IScaleTransport
         _commandGate.Dispose();
     }
 
-    private static CancellationTokenSource CreateLinkedTimeout(CancellationToken cancellationToken, int timeoutMs)
+    /// <summary>
+    /// A token source that cancels with the caller's token or after the timeout, never under 1000 ms.
+    /// </summary>
+    public static CancellationTokenSource CreateLinkedTimeout(CancellationToken cancellationToken, int timeoutMs)
     {
         var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         cts.CancelAfter(Math.Max(1000, timeoutMs));
