@@ -8,7 +8,12 @@ public partial class RawPage : ContentPage
     public RawPage()
     {
         InitializeComponent();
-        // Capture is switched on once, when the page is built, not each time it appears.
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        // Capture is switched on each time the page appears, including a return to the same page.
         AppState.CaptureRawLines = true;
     }
 

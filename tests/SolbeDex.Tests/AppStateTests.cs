@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using Microsoft.Maui.Storage;
 using SolbeDex.App;
 using SolbeDex.Core;
@@ -63,8 +64,18 @@ public sealed class AppStateTests
         AppState.CaptureRawLines = true;
         AppState.AddRawLine("kept");
         AppState.CaptureRawLines = false;
-
         Assert.Equal(["kept"], AppState.RawLines);
+
+        // The raw page captures again each time the operator comes back to it.
+        var page = new RawPage();
+        foreach (var (handler, line) in new[] { ("OnAppearing", "shown"), ("OnDisappearing", "dropped"), ("OnAppearing", "again"), ("OnDisappearing", "dropped") })
+        {
+            typeof(RawPage).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(page, null);
+            AppState.AddRawLine(line);
+        }
+
+        Assert.Equal(["kept", "shown", "again"], AppState.RawLines);
+        AppState.RawLines.Clear();
     }
 
     [Fact]
