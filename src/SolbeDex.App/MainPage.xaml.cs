@@ -40,9 +40,9 @@ public partial class MainPage : ContentPage
         AttachMonitorEvents(_monitor);
         SetRemoteKeysEnabled(false);
 
-        // The weight label refits at any size change. The page-level handler also reclassifies the
-        // layout.
-        WeightLabel.SizeChanged += (_, _) => FitWeightFontToAvailableWidth(force: true);
+        // The weight label refits when its size changes, through the guard that skips the change a
+        // refit itself causes. The page-level handler also reclassifies the layout.
+        WeightLabel.SizeChanged += (_, _) => FitWeightFontToAvailableWidth();
         SizeChanged += (_, _) => ApplyResponsiveLayout();
     }
 
