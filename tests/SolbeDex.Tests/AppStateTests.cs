@@ -64,6 +64,7 @@ public sealed class AppStateTests
         AppState.CaptureRawLines = true;
         AppState.AddRawLine("kept");
         AppState.CaptureRawLines = false;
+
         Assert.Equal(["kept"], AppState.RawLines);
 
         // The raw page captures again each time the operator comes back to it.
